@@ -1228,7 +1228,7 @@ namespace CRMSPSHelper
                             // Only properties meant for the SharePoint list, or with no
                             // destination set, are written. Properties for other destinations are
                             // skipped.
-                            if (ep.Destination != PropertyDestination.SPOList && ep.Destination != PropertyDestination.Undefined)
+                            if (ep.Destination != PropertyDestination.MetaData && ep.Destination != PropertyDestination.Undefined)
                                 continue;
 
                             // "displayproperror" is a marker, not a field. It only affects the

@@ -131,7 +131,7 @@ namespace CRMSPSHelper
             {
                 // Only properties meant for metadata, or of unknown destination, are written to
                 // list fields.
-                if (prop.Destination != PropertyDestination.MetaData && prop.Destination != PropertyDestination.Unknown)
+                if (prop.Destination != PropertyDestination.MetaData && prop.Destination != PropertyDestination.Undefined)
                     continue;
 
                 if (string.IsNullOrEmpty(prop.Name) || prop.Name == "displayproperror" || prop.Value == null)
