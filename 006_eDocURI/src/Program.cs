@@ -39,10 +39,14 @@ namespace eDocURI
                         else
                         {
                             // Force STA, as BraraTra.ScanCom is a COM class.
-                            var thread = new Thread(() => { new BraraTra.ScanCom().ScanToSharePoint(SubMsg[0], SubMsg[1], SubMsg[2], SubMsg[3]); });
+                            // A failure on that thread is handed back here, to be shown below.
+                            Exception scanError = null;
+                            var thread = new Thread(() => { try { new BraraTra.ScanCom().ScanToSharePoint(SubMsg[0], SubMsg[1], SubMsg[2], SubMsg[3]); } catch (Exception ex) { scanError = ex; } });
                             thread.SetApartmentState(ApartmentState.STA);
                             thread.Start();
                             thread.Join(); //Wait until thread finished.
+                            if (scanError != null)
+                                throw scanError;
                         }
                     }
                 }
