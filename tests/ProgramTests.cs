@@ -73,7 +73,7 @@ public class ProgramTests
             using (var sharePoint = new StandInSharePoint())
             {
                 Main("eDoc:" + Uri.EscapeDataString(sharePoint.Url + "&" + sharePoint.Url + "&/Documents/Sub&" + sharePoint.DocumentsId));
-                string[] uploaded = Directory.GetFiles(sharePoint.FilePath("/Documents/Sub")).OrderBy(f => f).ToArray();
+                string[] uploaded = Directory.GetFiles(sharePoint.FilePath("/Documents/Sub"), "*.jpg").OrderBy(f => f).ToArray();
                 Assert.Equal(2, uploaded.Length);
                 Assert.EndsWith("_001.jpg", uploaded[0]);
                 Assert.EndsWith("_002.jpg", uploaded[1]);

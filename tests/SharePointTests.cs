@@ -64,9 +64,9 @@ public class SharePointTests : IDisposable
         Assert.Equal("Order form", (string)second["DocType"]);
         Assert.False((bool)second["Approved"]);
         Assert.Equal("/Documents/Sub/scan 2.jpg", result.ServerRelatedDocURL);
-        Assert.Equal("2", result.ItemID);
+        Assert.Equal("3", result.ItemID);
         Assert.Equal(sharePoint.DocumentsId.ToString(), result.ListID);
-        Assert.Equal(sharePoint.Url + "/Documents/Forms/EditForm.aspx?ID=2", result.DefaultEditURL);
+        Assert.Equal(sharePoint.Url + "/Documents/Forms/EditForm.aspx?ID=3", result.DefaultEditURL);
         Assert.True(progressReports >= 2);
     }
 

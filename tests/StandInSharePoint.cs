@@ -6,8 +6,9 @@ using Newtonsoft.Json.Linq;
 
 /// <summary>
 /// The stand-in SharePoint server on a free port, with the root web "Team site" and its library
-/// "Documents" (folders Sub and Forms; fields Doc Type, Approved, Customer lookup, Amount, a hidden
-/// one and an internal one), a hidden library and a system library.
+/// "Documents" (folders Sub and Forms; fields Doc Type, Approved, Customer lookup, Amount, OCR, a
+/// hidden one and an internal one; Sub/report.pdf, item 1, checked out), a hidden library without
+/// an OCR field, a system library and a list.
 /// </summary>
 public sealed class StandInSharePoint : IDisposable
 {
@@ -25,7 +26,9 @@ public sealed class StandInSharePoint : IDisposable
                 Field("Title", "Title", "Text"), Field("Modified", "Modified", "DateTime"), Field("Created", "Created", "DateTime"),
                 Field("FileLeafRef", "Name", "File"), Field("DocType", "Doc Type", "Text"), Field("Approved", "Approved", "Boolean"),
                 Field("Customer", "Customer", "Lookup"), Field("Amount", "Amount", "Currency"), Field("OCR", "OCR", "Boolean"),
-                Field("Secret", "Secret", "Text", true), Field("_Internal", "Internal", "Text"))
+                Field("Secret", "Secret", "Text", true), Field("_Internal", "Internal", "Text")),
+            ["Items"] = new JArray(new JObject { ["Id"] = 1, ["UniqueId"] = Guid.NewGuid(), ["FileRef"] = "/Documents/Sub/report.pdf", ["CheckedOut"] = true, ["Values"] = new JObject { ["DocType"] = "Report" } }),
+            ["NextId"] = 2
         };
         var state = new JObject
         {
@@ -41,6 +44,7 @@ public sealed class StandInSharePoint : IDisposable
         Directory.CreateDirectory(Path.Combine(DataFolder, "files", "Documents", "Sub"));
         Directory.CreateDirectory(Path.Combine(DataFolder, "files", "Documents", "Forms"));
         File.WriteAllText(Path.Combine(DataFolder, "state.json"), state.ToString());
+        File.WriteAllText(FilePath("/Documents/Sub/report.pdf"), "report");
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -62,14 +66,20 @@ public sealed class StandInSharePoint : IDisposable
     }
 
     /// <summary>
-    /// The stored values of the item of a file of the library Documents.
+    /// The stored item of a file (Id, UniqueId, CheckedOut, Values).
     /// </summary>
+    public JObject Item(string fileRef)
+    {
+        foreach (JObject list in JObject.Parse(File.ReadAllText(Path.Combine(DataFolder, "state.json")))["Webs"][0]["Lists"])
+            foreach (JObject item in list["Items"])
+                if ((string)item["FileRef"] == fileRef)
+                    return item;
+        return null;
+    }
+
     public JObject Values(string fileRef)
     {
-        foreach (JObject item in JObject.Parse(File.ReadAllText(Path.Combine(DataFolder, "state.json")))["Webs"][0]["Lists"][0]["Items"])
-            if ((string)item["FileRef"] == fileRef)
-                return (JObject)item["Values"];
-        return null;
+        return (JObject)Item(fileRef)["Values"];
     }
 
     public void Dispose()
