@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Xml;
 using CRMAnnotationBase;
 using CRMAnnotationCreator;
@@ -80,10 +78,7 @@ public class CrmTests
     [Fact]
     public void UnreachableServerFailsWhileConnecting()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        string url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        string url = "http://127.0.0.1:" + StandInSharePoint.FreePort();
         var creator = new AnnotationCreator();
         creator.OnGetCRMCredentials += data => { data.userName = "bob"; data.userPass = "pw"; data.userDomain = "CORP"; };
         Assert.StartsWith("Error 1: ", creator.CreateAnnotation(url, url, "org", "/tmp/a.pdf", "account", Guid.NewGuid()));

@@ -46,13 +46,19 @@ public sealed class StandInSharePoint : IDisposable
         File.WriteAllText(Path.Combine(DataFolder, "state.json"), state.ToString());
         File.WriteAllText(FilePath("/Documents/Sub/report.pdf"), "report");
 
+        int port = FreePort();
+        Url = "http://127.0.0.1:" + port;
+        server = new SharePointServer.Server(port, DataFolder, account);
+        server.Start();
+    }
+
+    public static int FreePort()
+    {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Url = "http://127.0.0.1:" + port;
-        server = new SharePointServer.Server(port, DataFolder, account);
-        server.Start();
+        return port;
     }
 
     private static JObject Field(string name, string title, string type, bool hidden = false)
