@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -77,6 +78,41 @@ public class ProgramTests
                 Assert.Equal(2, uploaded.Length);
                 Assert.EndsWith("_001.jpg", uploaded[0]);
                 Assert.EndsWith("_002.jpg", uploaded[1]);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EDOC_SCANNER_PAGES", null);
+            Directory.Delete(pages, true);
+        }
+    }
+
+    [Fact]
+    public void ScanFailureIsThrownAndHandedBackToMain()
+    {
+        string pages = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(pages);
+        ScanningTests.MakePages(pages, 1);
+        Environment.SetEnvironmentVariable("EDOC_SCANNER_PAGES", pages);
+        string url = "http://127.0.0.1:" + StandInSharePoint.FreePort();
+        try
+        {
+            var error = Assert.Throws<ApplicationException>(() => new BraraTra.ScanCom().ScanToSharePoint(url, url, "/Documents", ""));
+            Assert.NotEqual("", error.Message);
+            // On its STA thread the same failure ends the process unless it is handed back to Main.
+            var start = new ProcessStartInfo("mono", "\"" + Program.Assembly.Location + "\" \"eDoc:" + url + "&" + url + "&/Documents&x\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true,
+                WorkingDirectory = "/"
+            };
+            start.EnvironmentVariables.Remove("DISPLAY");
+            using (Process handler = Process.Start(start))
+            {
+                string errors = handler.StandardError.ReadToEnd();
+                Assert.True(handler.WaitForExit(60000));
+                Assert.Equal(0, handler.ExitCode);
+                Assert.DoesNotContain("Unhandled Exception", errors);
             }
         }
         finally
