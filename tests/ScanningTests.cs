@@ -78,6 +78,20 @@ public class ScanningTests : IDisposable
     }
 
     [Fact]
+    public void EmptyFeederScansNothingWithoutError()
+    {
+        var scanner = new SolmeLio { LogEnabled = true };
+        string name = Path.Combine(output, "empty");
+        var settings = new DriverSettings { PaperSource = ScanSource.Feeder, SelectScannnerDialog = true };
+
+        Assert.NotEqual("", scanner.Scan(settings, name));
+
+        Assert.Equal("", scanner.ScanError);
+        Assert.Empty(Directory.GetFiles(output, "empty_*"));
+        Assert.Contains("Batch feeder transfer skipped because feeder is not ready.", File.ReadAllText(name + ".wia.log"));
+    }
+
+    [Fact]
     public void UnknownDeviceGoesToTheDialogAndNoChoiceScansNothing()
     {
         var settings = new DriverSettings { DeviceId = "no such device" };
