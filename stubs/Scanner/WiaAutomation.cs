@@ -90,11 +90,6 @@ namespace WIA
             return Convert.ToInt32(List.First(p => p.PropertyID == propertyId).get_Value());
         }
 
-        public int Count
-        {
-            get { return List.Count; }
-        }
-
         public IEnumerator GetEnumerator()
         {
             return List.GetEnumerator();
