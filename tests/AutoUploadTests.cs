@@ -6,12 +6,6 @@ using Xunit;
 
 public class AutoUploadTests
 {
-    public AutoUploadTests()
-    {
-        // The lists build Windows-style paths relative to "/" (MONO_IOMAP=all).
-        Directory.SetCurrentDirectory("/");
-    }
-
     [Theory]
     [InlineData("autoupload.xml", false)]
     [InlineData("autoconvert.xml", true)]
@@ -31,31 +25,28 @@ public class AutoUploadTests
             list.SaveData();
             Assert.NotEqual("old", File.ReadAllText(flagPath));
 
-            var saved = new DataTable();
-            saved.ReadXml(dataPath);
-            Assert.Equal(new object[] { "1", "2" }, saved.Rows.Cast<DataRow>().Select(r => r["ID"]));
+            // A new list reads the saved jobs back.
+            AutoBase second = NewList(convert);
+            Assert.Equal(new object[] { "1", "2" }, Ids(second.GetData()));
+            Assert.Equal(@"C:\in2", second.RowById("2")["File System"]);
 
-            // Under Mono, File.Exists does not map the relative Windows-style path, so GetData on
-            // a new list finds no file (README); the saved file is read back as GetData reads it.
-            Assert.True(list.Delete("1"));
-            Assert.False(list.Delete("9"));
-            Assert.Null(list.RowById("9"));
-            Assert.False(list.Update("9", "", "", "", "", "", "", ""));
-            Assert.True(list.Update("2", @"C:\other", "http://srv2", "/s2", "/F", "lib2", "F", "1"));
-            list.Add(@"C:\in3", "http://srv", "/site", "/Docs", "lib1", "Docs", "0");
-            list.SaveData();
+            Assert.True(second.Delete("1"));
+            Assert.False(second.Delete("9"));
+            Assert.Null(second.RowById("9"));
+            Assert.False(second.Update("9", "", "", "", "", "", "", ""));
+            Assert.True(second.Update("2", @"C:\other", "http://srv2", "/s2", "/F", "lib2", "F", "1"));
+            second.Add(@"C:\in3", "http://srv", "/site", "/Docs", "lib1", "Docs", "0");
+            second.SaveData();
 
-            saved = new DataTable();
-            saved.ReadXml(dataPath);
+            AutoBase third = NewList(convert);
+            DataTable saved = third.GetData();
             // IDs continue from the largest one, even after a delete.
-            Assert.Equal(new object[] { "2", "3" }, saved.Rows.Cast<DataRow>().Select(r => r["ID"]));
+            Assert.Equal(new object[] { "2", "3" }, Ids(saved));
             Assert.Equal(@"C:\other", saved.Rows[0]["File System"]);
             Assert.Equal("lib2", saved.Rows[0]["List"]);
 
-            list.Clear();
-            saved = new DataTable();
-            saved.ReadXml(dataPath);
-            Assert.Empty(saved.Rows);
+            third.Clear();
+            Assert.Empty(NewList(convert).GetData().Rows);
         }
         finally
         {
@@ -66,5 +57,10 @@ public class AutoUploadTests
     private static AutoBase NewList(bool convert)
     {
         return convert ? (AutoBase)new AutoConvertSettings() : new AutoSettings();
+    }
+
+    private static object[] Ids(DataTable table)
+    {
+        return table.Rows.Cast<DataRow>().Select(r => r["ID"]).ToArray();
     }
 }

@@ -25,10 +25,10 @@ namespace AutoUpload
         public AutoConvertSettings()
         {
             string source = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
-            source = source.Substring(8).Replace("/", "\\");
+            source = Path.GetDirectoryName(new Uri(source).LocalPath);
 
-            dataPath = source.Substring(0, source.LastIndexOf("\\")) + "\\Settings\\autoconvert.xml";
-            flagPath = source.Substring(0, source.LastIndexOf("\\")) + "\\Settings\\autochanged.txt";
+            dataPath = Path.Combine(source, "Settings", "autoconvert.xml");
+            flagPath = Path.Combine(source, "Settings", "autochanged.txt");
         }
 
         /// <summary>

@@ -19,10 +19,10 @@ namespace AutoUpload
         public AutoSettings()
         {
             string source = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
-            source = source.Substring(8).Replace("/", "\\");
+            source = Path.GetDirectoryName(new Uri(source).LocalPath);
 
-            dataPath = source.Substring(0, source.LastIndexOf("\\")) + "\\Settings\\autoupload.xml";
-            flagPath = source.Substring(0, source.LastIndexOf("\\")) + "\\Settings\\autochanged.txt";
+            dataPath = Path.Combine(source, "Settings", "autoupload.xml");
+            flagPath = Path.Combine(source, "Settings", "autochanged.txt");
         }
 
         /// <summary>
