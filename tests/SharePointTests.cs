@@ -67,6 +67,7 @@ public class SharePointTests : IDisposable
         Assert.Equal("3", result.ItemID);
         Assert.Equal(sharePoint.DocumentsId.ToString(), result.ListID);
         Assert.Equal(sharePoint.Url + "/Documents/Forms/EditForm.aspx?ID=3", result.DefaultEditURL);
+        Assert.Equal(sharePoint.Url, result.RootSiteURL);
         Assert.True(progressReports >= 2);
     }
 

@@ -68,6 +68,7 @@ namespace SharePointServer
         private readonly string account;
         private readonly object sync = new object();
         private State state;
+        private string address;
 
         public Server(int port, string dataFolder, string account)
         {
@@ -174,6 +175,7 @@ namespace SharePointServer
         private void Handle(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
+            address = request.Url.GetLeftPart(UriPartial.Authority);
             if (!Authorized(request))
             {
                 context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"SharePoint\"");
@@ -409,7 +411,7 @@ namespace SharePointServer
             switch (target)
             {
                 case WebData web:
-                    return new JObject { ["Title"] = web.Title, ["ServerRelativeUrl"] = web.Url, ["Id"] = web.Id, ["Url"] = web.Url };
+                    return new JObject { ["Title"] = web.Title, ["ServerRelativeUrl"] = web.Url, ["Id"] = web.Id, ["Url"] = address + web.Url.TrimEnd('/') };
                 case ListData list:
                     return new JObject
                     {
