@@ -15,6 +15,7 @@ namespace Lorlevo.Helper
 
 		public string GetEncryptedFileName(string filePath)
 		{
+			if(Path.GetExtension(filePath) == "") return filePath + "_.wso";
 			int pos = filePath.LastIndexOf(".");
             string beforeDot = filePath.Substring(0, pos);
             string afterDot = filePath.Substring(pos + 1);
@@ -31,17 +32,17 @@ namespace Lorlevo.Helper
             string beforeDot = filePath.Substring(0, pos);
             string afterDot = filePath.Substring(pos + 1);
 
-            return beforeDot + "." + afterDot;
+            return afterDot == "" ? beforeDot : beforeDot + "." + afterDot;
 		}
 
 		public void DecryptFile(string filePath)
 		{
 			string purPath = GetNormalFileName(filePath);
-			FileStream inFs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+			using FileStream inFs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 			RijndaelManaged myRijndael = new RijndaelManaged();
-			CryptoStream myDecryptionStream = new CryptoStream(inFs, myRijndael.CreateDecryptor(byteKey, byteKey), CryptoStreamMode.Read);
+			using CryptoStream myDecryptionStream = new CryptoStream(inFs, myRijndael.CreateDecryptor(byteKey, byteKey), CryptoStreamMode.Read);
 
-			FileStream outFs = new FileStream(purPath, FileMode.Create);
+			using FileStream outFs = new FileStream(purPath, FileMode.Create);
 
 			int data;
 			while((data = myDecryptionStream.ReadByte()) != -1)
@@ -54,9 +55,9 @@ namespace Lorlevo.Helper
 
 		public void DecryptFileToStream(string filePath, Stream outStream)
 		{
-			FileStream inFs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+			using FileStream inFs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 			RijndaelManaged myRijndael = new RijndaelManaged();
-			CryptoStream myDecryptionStream = new CryptoStream(inFs, myRijndael.CreateDecryptor(byteKey, byteKey), CryptoStreamMode.Read);
+			using CryptoStream myDecryptionStream = new CryptoStream(inFs, myRijndael.CreateDecryptor(byteKey, byteKey), CryptoStreamMode.Read);
 			
 			int data;
 			while((data = myDecryptionStream.ReadByte()) != -1)
@@ -69,12 +70,11 @@ namespace Lorlevo.Helper
 		public void EncryptFile(string filePath)
 		{
 			string outFile = GetEncryptedFileName(filePath);
-			FileStream outFs = new FileStream(outFile, FileMode.Create);
+			using FileStream inFs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+			using FileStream outFs = new FileStream(outFile, FileMode.Create);
 
 			RijndaelManaged myRijndael = new RijndaelManaged();
-			CryptoStream myEncryptionStream = new CryptoStream(outFs, myRijndael.CreateEncryptor(byteKey, byteKey), CryptoStreamMode.Write);
-
-			FileStream inFs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+			using CryptoStream myEncryptionStream = new CryptoStream(outFs, myRijndael.CreateEncryptor(byteKey, byteKey), CryptoStreamMode.Write);
 
 			int data;
 			while((data = inFs.ReadByte()) != -1)
