@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
 using CRMAnnotationBase;
 using CRMAnnotationCreator;
@@ -82,5 +84,38 @@ public class CrmTests
         var creator = new AnnotationCreator();
         creator.OnGetCRMCredentials += data => { data.userName = "bob"; data.userPass = "pw"; data.userDomain = "CORP"; };
         Assert.StartsWith("Error 1: ", creator.CreateAnnotation(url, url, "org", "/tmp/a.pdf", "account", Guid.NewGuid()));
+    }
+
+    private class RecordingService : Microsoft.Xrm.Sdk.IOrganizationService
+    {
+        public readonly List<string> Calls = new List<string>();
+        public Guid Create(Microsoft.Xrm.Sdk.Entity entity) { Calls.Add("Create " + entity.LogicalName); return Guid.NewGuid(); }
+        public Microsoft.Xrm.Sdk.Entity Retrieve(string entityName, Guid id, Microsoft.Xrm.Sdk.Query.ColumnSet columnSet) => new Microsoft.Xrm.Sdk.Entity(entityName) { Id = id };
+        public void Update(Microsoft.Xrm.Sdk.Entity entity) => Calls.Add("Update " + ((Microsoft.Xrm.Sdk.EntityReference)entity["regardingobjectid"]).Id);
+        public void Delete(string entityName, Guid id) => Calls.Add("Delete " + entityName);
+        public Microsoft.Xrm.Sdk.OrganizationResponse Execute(Microsoft.Xrm.Sdk.OrganizationRequest request) => throw new NotSupportedException();
+        public void Associate(string entityName, Guid entityId, Microsoft.Xrm.Sdk.Relationship relationship, Microsoft.Xrm.Sdk.EntityReferenceCollection relatedEntities) => throw new NotSupportedException();
+        public void Disassociate(string entityName, Guid entityId, Microsoft.Xrm.Sdk.Relationship relationship, Microsoft.Xrm.Sdk.EntityReferenceCollection relatedEntities) => throw new NotSupportedException();
+        public Microsoft.Xrm.Sdk.EntityCollection RetrieveMultiple(Microsoft.Xrm.Sdk.Query.QueryBase query) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public void CreateActionLinksToItsParentAndCreatesNothingWithoutOne()
+    {
+        var action = new XmlDocument();
+        action.LoadXml("<ACTION><ACTIONTYPE>CREATE</ACTIONTYPE><ENTITY>task</ENTITY><PARENTIDFIELD>regardingobjectid</PARENTIDFIELD></ACTION>");
+        MethodInfo run = typeof(AnnotationCreator).GetMethod("ExecCRMAction", BindingFlags.Instance | BindingFlags.NonPublic);
+        var parent = new Microsoft.Xrm.Sdk.Entity("account") { Id = Guid.NewGuid() };
+
+        var service = new RecordingService();
+        var result = (CustomActionResult)run.Invoke(new AnnotationCreator(), new object[] { service, action.DocumentElement, "/tmp/a.pdf", new ExternalPropertiesCollection(), parent });
+        Assert.Equal(CustomActionResType.Success, result.Result);
+        Assert.Equal(new[] { "Create task", "Update " + parent.Id }, service.Calls);
+
+        service = new RecordingService();
+        result = (CustomActionResult)run.Invoke(new AnnotationCreator(), new object[] { service, action.DocumentElement, "/tmp/a.pdf", new ExternalPropertiesCollection(), null });
+        Assert.Equal(CustomActionResType.Error, result.Result);
+        Assert.StartsWith("Action CREATE. ", result.ErrorMessage);
+        Assert.Empty(service.Calls);
     }
 }

@@ -165,11 +165,6 @@ namespace CRMAnnotationCreator
             ann.ObjectTypeCode = entityName;
 			string fileContentString="";
      
-            // The note is created first without a body; the returned id is put on the same object
-            // below so the Update attaches the file to that record. If reading the file fails
-            // after this point, the empty note stays on the server.
-            Guid attachmentId = srvc.Create(ann);
-            WriteToLog("AnnotationCreator.ExecCRMAnnotation Annotation record created");
             // FileShare.ReadWrite lets the file be read while another process still holds it open
             // for writing, which the scanner side may do.
             using (System.IO.FileStream fs = new System.IO.FileStream(
@@ -186,6 +181,11 @@ namespace CRMAnnotationCreator
 					        }
 					    }
 					    WriteToLog("AnnotationCreator.ExecCRMAnnotation File opened"); 
+            // The file is read before the note is created, so a file that cannot be read leaves no
+            // empty note. The note is created without a body; the returned id is put on the same
+            // object so the Update attaches the file to that record.
+            Guid attachmentId = srvc.Create(ann);
+            WriteToLog("AnnotationCreator.ExecCRMAnnotation Annotation record created");
             ann.Id = attachmentId;
             ann.FileName = System.IO.Path.GetFileName(filePath);
             ann.MimeType = FileMimeType(filePath); 
@@ -344,12 +344,13 @@ namespace CRMAnnotationCreator
 					WriteToLog("AnnotationCreator.ExecCRMCreate. Set required attribute " + ndAttribute.SelectSingleNode("CRMATTRIBUTE").InnerText.Trim());
 				}
 			}
+			if(parentEntity==null) throw new ApplicationException("Parent entity is undefined");
 			Guid retId = srvc.Create(newEntity);
 			WriteToLog("AnnotationCreator.ExecCRMCreate. Item created");
 			Microsoft.Xrm.Sdk.Query.ColumnSet retCols = new Microsoft.Xrm.Sdk.Query.ColumnSet(true); 
 			newEntity = srvc.Retrieve(entityName, retId, retCols);
-			// The link to the parent is set after Create, so parentEntity must not be null here; a
-			// null parent throws and CREATE reports it as an error.
+			// The link to the parent is set after Create; a null parent is refused before Create, and
+			// CREATE reports it as an error.
 			newEntity[parentEntityIdField] = new Microsoft.Xrm.Sdk.EntityReference(parentEntity.LogicalName, parentEntity.Id);
 			XmlNodeList ndOptattributes= actionNode.SelectNodes("ATTRIBUTES/ATTRIBUTE");
 			foreach(XmlNode ndAttribute in ndOptattributes)
