@@ -86,7 +86,7 @@ public class SharePointTests : IDisposable
     }
 
     [Fact]
-    public void EmptyBatchIsNoErrorAndMissingFileStopsTheBatch()
+    public void EmptyBatchIsNoErrorAndMissingFileOrRefusedPutStopsTheBatch()
     {
         var helper = new SPSHelper();
         var result = new SPSResult { FilesWasCreated = true };
@@ -99,6 +99,12 @@ public class SharePointTests : IDisposable
         Assert.False(result.FilesWasCreated);
         Assert.Contains("missing.pdf", result.ErrorMessage);
         Assert.False(File.Exists(sharePoint.FilePath("/Documents/c.pdf")));
+
+        Directory.CreateDirectory(sharePoint.FilePath("/Loose"));
+        result = new SPSResult { NoQuestions = true };
+        helper.UploadToSharePoint(new List<ResultDocument> { Document("e.pdf") }, result, sharePoint.Url, sharePoint.Url, "/Loose", false);
+        Assert.False(result.FilesWasCreated);
+        Assert.Contains("409", result.ErrorMessage);
     }
 
     [Fact]

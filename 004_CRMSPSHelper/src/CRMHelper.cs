@@ -27,7 +27,7 @@ namespace CRMSPSHelper
                 return;
             }
 
-            var frmCred = new frmCredentials();
+            using var frmCred = new frmCredentials();
             frmCred.SiteName = "CRM";
             frmCred.HideDomain = !udata.domainRequired;
             if (uData != null)

@@ -416,6 +416,7 @@ namespace CRMSPSHelper
                         // callers report a failure without a reason.
                         if (fc.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                         {
+                            fc.Dispose();
                             authData.ErrorMessage = "";
                             authData.Authenticated = false;
                             return authData;
@@ -427,6 +428,7 @@ namespace CRMSPSHelper
                         lastCredentials.Password = fc.Password;
                         lastCredentials.Domain = fc.Domain;
                         SaveCredentials = fc.RememberMe;
+                        fc.Dispose();
                         try
                         {
                             authData.Credentials = new NetworkCredential(lastCredentials.UserName, lastCredentials.Password, lastCredentials.Domain);
@@ -835,6 +837,7 @@ namespace CRMSPSHelper
                     if (!RealUploadToSharePoint(SPAddr, authData, data))
                     {
                         WriteToLog("Upload to SharePoint. RealUpload failed. Message: " + authData.ErrorMessage);
+                        resInfo.FilesWasCreated = false;
                         resInfo.ErrorMessage = authData.ErrorMessage;
                         return;
                     }
@@ -843,6 +846,7 @@ namespace CRMSPSHelper
                     // Będą dwa podejścia z odstępem 1 sekund, czasami na SPO pole jest puste i stąd zezwolę na drugą próbę żeby uzupełnić wszyskie pola odnoszące się do DOC, folderu, itp
                     for (int Cnt = 0; Cnt < 2; Thread.Sleep(1000), Cnt++)
                     {
+                        authData.ErrorMessage = "";
                         SetDocumentPropertiesAndFillResultInfo(resInfo, authData, docData.PropertiesCollection, formsAuthentication,authOptions);
 
                         // The second attempt always leaves the loop. An error is logged only if it
@@ -1139,6 +1143,7 @@ namespace CRMSPSHelper
                     // File.Create replaces an earlier download with the same name.
                     tmpFile = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileUrl));
 
+                    using (fileInformation.Stream)
                     using (var fileStream = System.IO.File.Create(tmpFile))
                     {
                         fileInformation.Stream.CopyTo(fileStream);

@@ -13,7 +13,7 @@ namespace CRMSPSHelper
         public static Action<string> Logger;
         private static readonly object SyncRoot = new object();
         private static readonly Dictionary<string, IPublicClientApplication> Applications = new Dictionary<string, IPublicClientApplication>();
-        private static readonly Dictionary<string, string> AccessTokens = new Dictionary<string, string>();
+        private static readonly Dictionary<string, AuthenticationResult> AccessTokens = new Dictionary<string, AuthenticationResult>();
 
         public static string AcquireAccessToken(string siteUrl, SharePointAuthenticationOptions options)
         {
@@ -36,12 +36,13 @@ namespace CRMSPSHelper
 
             lock (SyncRoot)
             {
-                string cachedToken;
-                // An empty stored token counts as a miss and leads to a fresh acquisition.
-                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && !string.IsNullOrEmpty(cachedToken))
+                AuthenticationResult cachedToken;
+                // An empty stored token, or one that expires within five minutes, counts as a miss
+                // and leads to a fresh acquisition.
+                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && !string.IsNullOrEmpty(cachedToken.AccessToken) && cachedToken.ExpiresOn > DateTimeOffset.UtcNow.AddMinutes(5))
                 {
                     Log("MSAL SharePoint. Reusing cached access token. Resource=" + resource);
-                    return cachedToken;
+                    return cachedToken.AccessToken;
                 }
             }
 
@@ -64,7 +65,7 @@ namespace CRMSPSHelper
                     Log("MSAL SharePoint. Acquiring token silently.");
                     var silent = app.AcquireTokenSilent(scopes, account).ExecuteAsync(cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
                     Log("MSAL SharePoint. Silent token acquired.");
-                    SetCachedToken(cacheKey, silent.AccessToken);
+                    SetCachedToken(cacheKey, silent);
                     return silent.AccessToken;
                 }
             }
@@ -79,7 +80,7 @@ namespace CRMSPSHelper
                 .WithUseEmbeddedWebView(false)
                 .ExecuteAsync(cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
             Log("MSAL SharePoint. Interactive token acquired.");
-            SetCachedToken(cacheKey, result.AccessToken);
+            SetCachedToken(cacheKey, result);
             return result.AccessToken;
         }
 
@@ -102,11 +103,11 @@ namespace CRMSPSHelper
 
             lock (SyncRoot)
             {
-                string cachedToken;
-                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && !string.IsNullOrEmpty(cachedToken))
+                AuthenticationResult cachedToken;
+                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && !string.IsNullOrEmpty(cachedToken.AccessToken) && cachedToken.ExpiresOn > DateTimeOffset.UtcNow.AddMinutes(5))
                 {
                     Log("MSAL Graph. Reusing cached access token.");
-                    return cachedToken;
+                    return cachedToken.AccessToken;
                 }
             }
 
@@ -125,7 +126,7 @@ namespace CRMSPSHelper
                     Log("MSAL Graph. Acquiring token silently.");
                     var silent = app.AcquireTokenSilent(scopes, account).ExecuteAsync(cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
                     Log("MSAL Graph. Silent token acquired.");
-                    SetCachedToken(cacheKey, silent.AccessToken);
+                    SetCachedToken(cacheKey, silent);
                     return silent.AccessToken;
                 }
             }
@@ -140,7 +141,7 @@ namespace CRMSPSHelper
                 .WithUseEmbeddedWebView(false)
                 .ExecuteAsync(cancellationToken).ConfigureAwait(false).GetAwaiter().GetResult();
             Log("MSAL Graph. Interactive token acquired.");
-            SetCachedToken(cacheKey, result.AccessToken);
+            SetCachedToken(cacheKey, result);
             return result.AccessToken;
         }
         public static void PreAcquireGraphAccessToken(SharePointAuthenticationOptions options)
@@ -189,11 +190,11 @@ namespace CRMSPSHelper
                 logger(message);
         }
 
-        private static void SetCachedToken(string cacheKey, string accessToken)
+        private static void SetCachedToken(string cacheKey, AuthenticationResult token)
         {
             lock (SyncRoot)
             {
-                AccessTokens[cacheKey] = accessToken;
+                AccessTokens[cacheKey] = token;
             }
         }
     }
