@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Reflection;
 using eDocDefinitions;
 using MelleLin;
 using Xunit;
@@ -75,6 +76,39 @@ public class ScanningTests : IDisposable
             Assert.True(File.Exists(name + "_00" + i + ".jpg"));
         Assert.False(File.Exists(name + "_004.jpg"));
         Assert.Contains("NAPS2.Wia saved page 3.", File.ReadAllText(name + ".wia.log"));
+    }
+
+    [Fact]
+    public void FeederTransferFailingAfterSavedPagesKeepsThemWithoutARescan()
+    {
+        MakePages(pages, 4);
+        File.WriteAllText(Path.Combine(pages, "page3.png"), "unreadable sheet");
+        var scanner = new SolmeLio { LogEnabled = true };
+        string name = Path.Combine(output, "jam");
+
+        Assert.NotEqual("", scanner.Scan(new DriverSettings { Resolution = 100, PaperSource = ScanSource.Feeder, SelectScannnerDialog = true }, name));
+
+        Assert.True(File.Exists(name + "_001.jpg"));
+        Assert.True(File.Exists(name + "_002.jpg"));
+        Assert.DoesNotContain("Batch feeder transfer started.", File.ReadAllText(name + ".wia.log"));
+    }
+
+    [Fact]
+    public void FeederBatchOfOnePageGoesOnPageByPage()
+    {
+        MakePages(pages, 3);
+        WIA.Device device = null;
+        foreach (WIA.DeviceInfo info in new WIA.DeviceManagerClass().DeviceInfos)
+            device = info.Connect();
+        // NAPS2.Wia no longer finds the device, so the feeder scan takes the automation batch path.
+        Environment.SetEnvironmentVariable("EDOC_SCANNER_PAGES", null);
+        string name = Path.Combine(output, "batch");
+
+        typeof(SolmeLio).GetMethod("ScanFeeder", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(new SolmeLio(), new object[] { device, ScanColor.Color, 100, name, 0 });
+
+        for (int i = 1; i <= 3; i++)
+            Assert.True(File.Exists(name + "_00" + i + ".jpg"));
     }
 
     [Fact]

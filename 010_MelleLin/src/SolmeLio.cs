@@ -202,7 +202,8 @@ public partial class SolmeLio
         if (TryScanFeederWithNaps2Wia(device, color, dpi, fileNameWithoutExtension, ref iError))
             return;
 
-        if (TryScanFeederBatch(device, color, dpi, fileNameWithoutExtension, ref iError))
+        int batchPages = 0;
+        if (TryScanFeederBatch(device, color, dpi, fileNameWithoutExtension, ref iError, ref batchPages))
             return;
 
         ConfigureFeederSinglePage(device);
@@ -221,7 +222,7 @@ public partial class SolmeLio
             ConfigureFeederItem(item);
             TraceItemProperties(item, "after GetScannerItem");
 
-            for (int pageNumber = 1; pageNumber <= MaxFeederPages; ++pageNumber)
+            for (int pageNumber = batchPages + 1; pageNumber <= MaxFeederPages; ++pageNumber)
             {
                 iError = 300 + pageNumber;
 
@@ -359,19 +360,19 @@ public partial class SolmeLio
             Trace("NAPS2.Wia all-pages transfer completed. downloaded=" + downloaded + ", pages=" + (pageNumber - 1));
 
             Trace("NAPS2.Wia transfer completed. pages=" + (pageNumber - 1));
-            // Success means at least one page was saved, whatever Download reports, so an empty
-            // feeder lets the caller try the next strategy.
+            // Success means at least one page was saved, whatever Download reports or throws, so
+            // an empty feeder lets the caller try the next strategy and saved pages are kept.
             return pageScanned;
         }
         catch (NAPS2.Wia.WiaException exp)
         {
             Trace("NAPS2.Wia exception: " + exp.ErrorCode.ToString("X8") + ", " + exp.Message);
-            return false;
+            return pageScanned;
         }
         catch (Exception exp)
         {
             Trace("NAPS2.Wia exception: " + exp.Message);
-            return false;
+            return pageScanned;
         }
         finally
         {
@@ -459,7 +460,7 @@ public partial class SolmeLio
         }
     }
 
-    private bool TryScanFeederBatch(Device device, eDocDefinitions.ScanColor color, int dpi, string fileNameWithoutExtension, ref int iError)
+    private bool TryScanFeederBatch(Device device, eDocDefinitions.ScanColor color, int dpi, string fileNameWithoutExtension, ref int iError, ref int pagesSaved)
     {
         iError = 210;
         Trace("Batch feeder transfer started.");
@@ -487,10 +488,12 @@ public partial class SolmeLio
             // Asks for TIFF so a multi-page result can be split into frames by SaveImageFile.
             wiaImage = TransferPage(item, WIAExtender.wiaFormatTIFF);
             int savedCount = SaveImageFile(wiaImage, fileNameWithoutExtension, 1);
+            pagesSaved = savedCount;
             Trace("Batch feeder transfer saved " + savedCount + " image file(s).");
-            // A batch transfer that decodes to no frames counts as failure, so the single-page
-            // loop gets a try.
-            return savedCount > 0;
+            // A batch transfer that decodes to one frame or none counts as failure, so the
+            // single-page loop gets a try after the saved page: a driver that hands over one page
+            // per transfer goes on with the next sheet.
+            return savedCount > 1;
         }
         catch (COMException exp)
         {
