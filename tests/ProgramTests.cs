@@ -44,8 +44,8 @@ public class ProgramTests
     public void OpenSPFileStartsEDocStationWithQuotedArguments()
     {
         File.Delete(ArgsRecord);
-        string file = "/Docs/My \"best\" file.pdf";
-        Main("eDoc:" + Uri.EscapeDataString("openSPFile&http://server/site&" + file + "&x").Replace("%20", "+"));
+        string file = "/Docs/R&D \"best\" file.pdf";
+        Main("eDoc:openSPFile&" + Uri.EscapeDataString("http://server/site") + "&" + Uri.EscapeDataString(file).Replace("%20", "+") + "&x");
 
         for (int i = 0; i < 100 && !File.Exists(ArgsRecord); i++)
             Thread.Sleep(100);
@@ -73,7 +73,7 @@ public class ProgramTests
         {
             using (var sharePoint = new StandInSharePoint())
             {
-                Main("eDoc:" + Uri.EscapeDataString(sharePoint.Url + "&" + sharePoint.Url + "&/Documents/Sub&" + sharePoint.DocumentsId));
+                Main("eDoc:" + string.Join("&", new[] { sharePoint.Url, sharePoint.Url, "/Documents/Sub", sharePoint.DocumentsId.ToString() }.Select(Uri.EscapeDataString)));
                 string[] uploaded = Directory.GetFiles(sharePoint.FilePath("/Documents/Sub"), "*.jpg").OrderBy(f => f).ToArray();
                 Assert.Equal(2, uploaded.Length);
                 Assert.EndsWith("_001.jpg", uploaded[0]);

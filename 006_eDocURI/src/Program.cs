@@ -29,7 +29,7 @@ namespace eDocURI
                 else
                 {
                     string Msg = args[0].Substring(5).Replace("+", " ");
-                    string[] SubMsg = DecodeUrlString(Msg).Split('&');
+                    string[] SubMsg = Array.ConvertAll(Msg.Split('&'), DecodeUrlString);
                     if (SubMsg.Length >= 4)
                     {
                         if (string.Equals(SubMsg[0], "openSPFile", StringComparison.OrdinalIgnoreCase))
@@ -105,10 +105,7 @@ namespace eDocURI
 
         private static string DecodeUrlString(string url)
         {
-            string newUrl;
-            while ((newUrl = Uri.UnescapeDataString(url)) != url)
-                url = newUrl;
-            return newUrl;
+            return Uri.UnescapeDataString(url);
         }
 
         /// <summary>
