@@ -37,6 +37,6 @@ namespace BraraTra
     public enum IObjectSafetyRetVals : uint
     {
         S_OK = 0,
-        E_NOINTERFACE = 0x80000004
+        E_NOINTERFACE = 0x80004002
     }
 }
