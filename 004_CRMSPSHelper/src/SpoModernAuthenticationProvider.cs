@@ -39,7 +39,7 @@ namespace CRMSPSHelper
                 AuthenticationResult cachedToken;
                 // An empty stored token, or one that expires within five minutes, counts as a miss
                 // and leads to a fresh acquisition.
-                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && !string.IsNullOrEmpty(cachedToken.AccessToken) && cachedToken.ExpiresOn > DateTimeOffset.UtcNow.AddMinutes(5))
+                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && IsUsable(cachedToken))
                 {
                     Log("MSAL SharePoint. Reusing cached access token. Resource=" + resource);
                     return cachedToken.AccessToken;
@@ -104,7 +104,7 @@ namespace CRMSPSHelper
             lock (SyncRoot)
             {
                 AuthenticationResult cachedToken;
-                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && !string.IsNullOrEmpty(cachedToken.AccessToken) && cachedToken.ExpiresOn > DateTimeOffset.UtcNow.AddMinutes(5))
+                if (AccessTokens.TryGetValue(cacheKey, out cachedToken) && IsUsable(cachedToken))
                 {
                     Log("MSAL Graph. Reusing cached access token.");
                     return cachedToken.AccessToken;
@@ -188,6 +188,11 @@ namespace CRMSPSHelper
             System.Action<string> logger = Logger;
             if (logger != null)
                 logger(message);
+        }
+
+        private static bool IsUsable(AuthenticationResult token)
+        {
+            return !string.IsNullOrEmpty(token.AccessToken) && token.ExpiresOn > DateTimeOffset.UtcNow.AddMinutes(5);
         }
 
         private static void SetCachedToken(string cacheKey, AuthenticationResult token)
