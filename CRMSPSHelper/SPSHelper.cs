@@ -95,7 +95,6 @@ namespace CRMSPSHelper
                 return (errors == SslPolicyErrors.None);
             };
 
-            Stream stream = null;
             HttpWebRequest request = System.Net.WebRequest.Create(docURL) as HttpWebRequest;
 
             request.Method = "PUT";
@@ -132,7 +131,7 @@ namespace CRMSPSHelper
             // wysyłanie żądania
             request.ContentLength = data.Length;
             int BufSize = 10 * 1024;
-            using (stream = request.GetRequestStream())
+            using (Stream stream = request.GetRequestStream())
             {
                 // Progress is counted in 1 KB units while writing in 10 KB blocks. For 25,600
                 // bytes, totalChunks is 25 and the reports are 0, 10 and 20 of 25. Each report is
@@ -160,7 +159,6 @@ namespace CRMSPSHelper
                 stream.Flush();
             }
 
-            string JSONString;
             // Przeczytanie odpowiedzi
             try
             {
@@ -171,7 +169,7 @@ namespace CRMSPSHelper
                     using (Stream dataStream = response.GetResponseStream())
                     {
                         StreamReader reader = new StreamReader(dataStream);
-                        JSONString = reader.ReadToEnd();
+                        reader.ReadToEnd();
                         dataStream.Close();
                     }
                     // Close the response object
@@ -222,9 +220,8 @@ namespace CRMSPSHelper
                     clientContext.ExecuteQuery();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string sErr = ex.Message;
                 return false;
             }
             return true;
@@ -603,14 +600,6 @@ namespace CRMSPSHelper
             {
                 WriteToLog("TryAuthentication. Global Exception. Message: " + ex.Message);
             }
-            string A = "";
-            string B = "";
-            if (res != null)
-            {
-                A = res.Result.ToString();
-            }
-            if (res?.ErrorMessage != null)
-                B = res.ErrorMessage;
             return res;
         }
 
@@ -623,8 +612,6 @@ namespace CRMSPSHelper
         /// <param name="properties">Metadane ktore maja byc ustawione</param>
         public void SetDocumentProperties(string siteUrl, Guid docId, List<ExternalProperty> properties)
         {
-            AuthenticationData authData = null;
-
             using (ClientContext clientContext = new ClientContext(siteUrl))
             {
                 if (!AuthenticateClientContext(siteUrl, clientContext, false,null))
@@ -734,7 +721,7 @@ namespace CRMSPSHelper
                 if (proxyDef.Address != null)
                 {
                     proxyDef.Credentials = CredentialCache.DefaultNetworkCredentials;
-                    WebRequest.DefaultWebProxy = new System.Net.WebProxy(proxyDef.Address, proxyDef.BypassProxyOnLocal, proxyDef.BypassList, proxyDef.Credentials); ;
+                    WebRequest.DefaultWebProxy = new System.Net.WebProxy(proxyDef.Address, proxyDef.BypassProxyOnLocal, proxyDef.BypassList, proxyDef.Credentials);
                 }
 
                 SPSNameHelper helpname = new SPSNameHelper();
@@ -1095,19 +1082,19 @@ namespace CRMSPSHelper
                     }
 
                     Web oWebsite = clientContext.Web;
-                    Microsoft.SharePoint.Client.File fileEncrypt = oWebsite.GetFileByServerRelativeUrl(resInfo.ServerRelatedDocURL);
-                    clientContext.Load(fileEncrypt);
+                    Microsoft.SharePoint.Client.File file = oWebsite.GetFileByServerRelativeUrl(resInfo.ServerRelatedDocURL);
+                    clientContext.Load(file);
                     // The file, its item and the OCR flag update are sent together in one
                     // ExecuteQuery. Any failure, including authentication, returns false with no
                     // message.
-                    var liEncrypt = fileEncrypt.ListItemAllFields;
-                    clientContext.Load(liEncrypt);
-                    liEncrypt["OCR"] = true;
-                    liEncrypt.Update();
+                    var li = file.ListItemAllFields;
+                    clientContext.Load(li);
+                    li["OCR"] = true;
+                    li.Update();
                     clientContext.ExecuteQuery();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 
                 return false;
@@ -1436,7 +1423,7 @@ namespace CRMSPSHelper
                     res.ServerRelatedURL = webSite.ServerRelativeUrl;
                     res.Title = webSite.Title;
                     Uri uriCtx = new Uri(clientContext.Url);
-                    res.ServerURL = uriCtx.GetLeftPart(UriPartial.Authority); ;
+                    res.ServerURL = uriCtx.GetLeftPart(UriPartial.Authority);
                     res.UniqID = webSite.Id;
                 }
             }
@@ -1523,7 +1510,7 @@ namespace CRMSPSHelper
                         node.NodeType = SPNodeType.ntListFolder;
                         node.ServerRelatedURL = fldItem.ServerRelativeUrl;
                         Uri uriCtx = new Uri(clientContext.Url);
-                        node.ServerURL = uriCtx.GetLeftPart(UriPartial.Authority); ;
+                        node.ServerURL = uriCtx.GetLeftPart(UriPartial.Authority);
                         node.SiteURL = parentData.SiteURL;
                         // Results are keyed by folder name. A duplicate name makes Add throw, the
                         // catch below ignores it, and the first entry is kept.
@@ -1638,7 +1625,7 @@ namespace CRMSPSHelper
                     clientContext.ExecuteQuery();
                 }
             }
-            catch (Exception ce)
+            catch (Exception)
             {
                 return false;
                 
@@ -1997,8 +1984,7 @@ namespace CRMSPSHelper
 
                 clientContext.Load(coll);
                 clientContext.ExecuteQuery();
-                bool res = coll.Count > 0;
-                return res;
+                return coll.Count > 0;
 
             }
         }
@@ -2218,10 +2204,8 @@ namespace CRMSPSHelper
                         lstZoneOCR.Remove(zot);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
-                s = "";
             }
         }
 

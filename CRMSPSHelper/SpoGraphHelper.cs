@@ -53,8 +53,7 @@ namespace CRMSPSHelper
 
         private static string BuildClassicEditFormUrl(string listWebUrl, string listItemId)
         {
-            string url = listWebUrl.TrimEnd('/') + "/Forms/EditForm.aspx?ID=" + Uri.EscapeDataString(listItemId);
-            return url;
+            return listWebUrl.TrimEnd('/') + "/Forms/EditForm.aspx?ID=" + Uri.EscapeDataString(listItemId);
         }
 
         private static string BuildSiteUrl(string siteUrl)
