@@ -49,7 +49,7 @@ public partial class SolmeLio
         if (!scanSettings.SelectScannnerDialog)
             deviceId = scanSettings.DeviceId;
 
-        bool bDigitalImage = scanSettings.PaperSource == eDocDefinitions.ScanSource.Feeder;
+        bool bFeeder = scanSettings.PaperSource == eDocDefinitions.ScanSource.Feeder;
 
         try
         {
@@ -57,7 +57,7 @@ public partial class SolmeLio
             // The log sits next to the output files; an empty name disables Trace, so it has to be
             // set before the first Trace call.
             traceFileName = LogEnabled ? fileNameWithoutExtension + ".wia.log" : "";
-            Trace("WIA scan started. feeder=" + bDigitalImage + ", dpi=" + iDots + ", color=" + (int)scanColor);
+            Trace("WIA scan started. feeder=" + bFeeder + ", dpi=" + iDots + ", color=" + (int)scanColor);
 
             iError = 1;
             // An unknown or unavailable stored id falls back to the device selection dialog; an
@@ -70,7 +70,7 @@ public partial class SolmeLio
 
             // The NAPS2.Wia path is tried first by device id, before connecting through the
             // automation layer; if it saves at least one page the scan is done.
-            if (bDigitalImage && TryScanFeederWithNaps2Wia(deviceId, scanColor, iDots, fileNameWithoutExtension, ref iError))
+            if (bFeeder && TryScanFeederWithNaps2Wia(deviceId, scanColor, iDots, fileNameWithoutExtension, ref iError))
                 return deviceId;
 
             // Reached when the feeder path saved nothing or threw, so the same device is then
@@ -87,13 +87,13 @@ public partial class SolmeLio
             {
                 // When feeder support can't be confirmed the request quietly becomes a flatbed
                 // scan instead of failing.
-                if (bDigitalImage && !DeviceSupportsFeeder(wiaDevice))
+                if (bFeeder && !DeviceSupportsFeeder(wiaDevice))
                 {
                     Trace("Requested feeder is not supported by this scanner. Falling back to flatbed.");
-                    bDigitalImage = false;
+                    bFeeder = false;
                 }
 
-                if (bDigitalImage)
+                if (bFeeder)
                     ScanFeeder(wiaDevice, scanColor, iDots, fileNameWithoutExtension, ref iError);
                 else
                     ScanFlatbed(wiaDevice, scanColor, iDots, fileNameWithoutExtension, ref iError);
